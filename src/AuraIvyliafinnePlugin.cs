@@ -299,20 +299,20 @@ namespace AuraIvyliafinne
                     // Invoke skin added event
                     MageBodyAuraMageSkinDefSkinAdded(skin, bodyPrefab);
                 }
-                catch (FieldException Exception)  // Display line inside of try-catch block, that causes error
+                catch (FieldException exception)  // Display line inside of try-catch block, that causes error
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
-                    InstanceLogger.LogWarning($"Field causing issue: {Exception.Message}");
-                    InstanceLogger.LogError(Exception.InnerException);
+                    InstanceLogger.LogWarning($"Field causing issue: {exception.Message}");
+                    InstanceLogger.LogError(exception.InnerException);
                 }
-                catch (Exception Exception)
+                catch (Exception exception)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
-                    InstanceLogger.LogError(Exception);
+                    InstanceLogger.LogError(exception);
                 }
             }
             private static void TryCatchThrow(string message, Action action)
-            { try { action?.Invoke(); } catch (Exception Exception) { throw new FieldException(message, Exception); } }
+            { try { action?.Invoke(); } catch (Exception exception) { throw new FieldException(message, exception); } }
 
         #endregion
         #region Delegates to hold functions

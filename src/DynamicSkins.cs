@@ -44,10 +44,10 @@ namespace RuneFoxMods.DynamicSkins
                 if (skinDefs.Contains(self) && !wornModifications.ContainsKey(modelObject))
                     PutOn(self, modelObject);
             }
-            catch (Exception Exception)
+            catch (Exception exception)
             {
                 InstanceLogger.LogWarning($"Failed to apply the modifications of \"{self.name}\" to \"{modelObject.name}\"");
-                InstanceLogger.LogError(Exception);
+                InstanceLogger.LogError(exception);
             }
         }
 
